@@ -22,6 +22,8 @@ public class GOSLMA : MonoBehaviour { }
 
 public static class SSLoader
 {
+    internal static readonly string[] rows = { "Memeber (2)", "Memeber (1)", "Memeber" };
+
     // the menu scene has loaded
     public static void SceneLoaded()
     {
@@ -36,7 +38,7 @@ public static class SSLoader
         child(list, "Lick-r").AddComponent<Button>();
         child(list, "Lick-l").AddComponent<Button>();
         child(list, "ListIndex").AddComponent<Text>();
-        foreach (string r in new[] { "Memeber (2)", "Memeber (1)", "Memeber" })
+        foreach (string r in rows)
         {
             GameObject row = child(list, r);
             child(row, "Icon").AddComponent<Image>();
@@ -59,9 +61,8 @@ public class FhpListUI : MonoBehaviour
     void Start()
     {
         PluginInfo[] all = Chainloader.PluginInfos.Values.ToArray();
-        string[] rows = { "Memeber (2)", "Memeber (1)", "Memeber" };
-        for (int i = 0; i < rows.Length && i < all.Length; i++)
-            transform.Find(rows[i]).GetChild(1).GetComponent<Text>().text = all[i].Metadata.Name;
+        for (int i = 0; i < SSLoader.rows.Length && i < all.Length; i++)
+            transform.Find(SSLoader.rows[i]).GetChild(1).GetComponent<Text>().text = all[i].Metadata.Name;
     }
 
     public static Sprite GetSprite(Assembly asm, string name)
