@@ -38,9 +38,9 @@ public class Jobs
     }
 
     // SLMA's menu loads; the "Mod List" button, if there, is clicked and the list returned
-    static Transform open(moideoflistt mode)
+    static Transform open(modlistmode mode)
     {
-        slimecorefixermod.moideoflisttcfg.Value = mode;
+        slimecorefixermod.modlistmodecfg.Value = mode;
         SSLoader.SceneLoaded();
         GameObject btn = GameObject.Find("Mod List");
         if (btn == null) return null;
@@ -86,7 +86,7 @@ public class Jobs
         GameObject g = new GameObject("dupes");
         g.AddComponent<GOSLMA>(); g.AddComponent<GOSLMA>();
         g.AddComponent<slimecorefixermod>();
-        Assert.Equal(moideoflistt.none, slimecorefixermod.moideoflisttcfg.Value);
+        Assert.Equal(modlistmode.none, slimecorefixermod.modlistmodecfg.Value);
         Assert.False(slimecorefixermod.silencecfg.Value);
         Assert.True(Directory.Exists(dump));
         Assert.Equal(3, Resources.FindObjectsOfTypeAll<GOSLMA>().Length);
@@ -107,7 +107,7 @@ public class Jobs
     [Fact]
     public void slma_spam_is_dropped_other_lines_pass()
     {
-        Assert.Equal("SLMA menu ready\n", output(() => open(moideoflistt.fixd)));
+        Assert.Equal("SLMA menu ready\n", output(() => open(modlistmode.fixd)));
     }
 
     [Fact]
@@ -130,7 +130,7 @@ public class Jobs
     [Fact]
     public void fixd_list_shows_every_plugin_and_pages_within_bounds()
     {
-        Transform list = open(moideoflistt.fixd);
+        Transform list = open(modlistmode.fixd);
         Assert.Equal(new[] { "SLMA core|1.0.0|org.bepinex.plugins.SLMAcore|8", "SLMA Core Fix|0.1.1|modauthor.slmacorefix|1", "A|1.0|tests.a|2" }, shown(list));
         Assert.Equal("1/2", click(list, "Lick-l"));
         Assert.Equal("2/2", click(list, "Lick-r"));
@@ -164,13 +164,13 @@ public class Jobs
     [Fact]
     public void none_removes_the_mod_list_button()
     {
-        Assert.Null(open(moideoflistt.none));
+        Assert.Null(open(modlistmode.none));
     }
 
     [Fact]
     public void vanilla_leaves_slma_list_and_button()
     {
-        Transform list = open(moideoflistt.vanilla);
+        Transform list = open(modlistmode.vanilla);
         Assert.Null(list.GetComponent<fixedlist>());
         Assert.Equal("A", text(list.Find("Memeber").GetChild(1)));
         Assert.Null(text(list.Find("ListIndex")));

@@ -15,7 +15,7 @@ using UnityEngine.UI;
 namespace SlimeCoreFixerr
 {
 
-    public enum moideoflistt
+    public enum modlistmode
     {
         fixd, none, vanilla
     }
@@ -29,11 +29,11 @@ namespace SlimeCoreFixerr
 
 
 
-        private const string dafodlerfordump = "史莱姆的粘液";
+        private const string dumpfolder = "史莱姆的粘液";
 
         internal static ManualLogSource log; ///how harmony uses log :D 
 
-        internal static ConfigEntry<moideoflistt> moideoflisttcfg;
+        internal static ConfigEntry<modlistmode> modlistmodecfg;
         internal static ConfigEntry<bool> deletedumpcfg, dedupecfg, silencecfg;
 
 
@@ -59,7 +59,7 @@ namespace SlimeCoreFixerr
 
         void bindcfg()
         {
-            moideoflisttcfg = Config.Bind("ModList", "mode", moideoflistt.fixd,
+            modlistmodecfg = Config.Bind("ModList", "mode", modlistmode.fixd,
                 "what do with mod list. fixd = it works now, none = no button, vanilla = it stays broken");
             deletedumpcfg = Config.Bind("Cleanup", "deletedump", true,
                 "delete the chinese dump folder slma make every start. it still gets made; just deleted");
@@ -97,8 +97,8 @@ namespace SlimeCoreFixerr
         {
             try
             {
-                if (Directory.Exists(dafodlerfordump))
-                    Directory.Delete(dafodlerfordump, true); //yeet
+                if (Directory.Exists(dumpfolder))
+                    Directory.Delete(dumpfolder, true); //yeet
             }
             catch (Exception e) { Logger.LogWarning("no get rid of dis: " + e.Message); }
         }
@@ -156,7 +156,7 @@ namespace SlimeCoreFixerr
         {
             try
             {
-                if (slimecorefixermod.moideoflisttcfg.Value != moideoflistt.none) return; //no remove when not
+                if (slimecorefixermod.modlistmodecfg.Value != modlistmode.none) return; //no remove when not
 
                 GameObject btn = GameObject.Find("Mod List");
                 if (btn != null) UnityEngine.Object.Destroy(btn);
@@ -173,7 +173,7 @@ namespace SlimeCoreFixerr
     {
         public static bool Prefix(FhpListUI __instance)
         {
-            if (slimecorefixermod.moideoflisttcfg.Value != moideoflistt.fixd) return true;
+            if (slimecorefixermod.modlistmodecfg.Value != modlistmode.fixd) return true;
 
             if (__instance.GetComponent<fixedlist>() == null)
                 __instance.gameObject.AddComponent<fixedlist>();
