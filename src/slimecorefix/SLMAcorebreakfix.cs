@@ -113,31 +113,31 @@ namespace SlimeCoreFixerr
             "Models Load :", "Textures Load :", "Sounds Load :", "Bundles Load :"
         };
 
-        private readonly ILogHandler origg;
+        private readonly ILogHandler orig;
 
-        public spamfilter(ILogHandler origg) { this.origg = origg; }
+        public spamfilter(ILogHandler orig) { this.orig = orig; }
 
 
-        public void LogFormat(LogType logtyp, UnityEngine.Object ctx, string fmt, params object[] fmtargs)
+        public void LogFormat(LogType logtype, UnityEngine.Object ctx, string fmt, params object[] fmtargs)
         {
-            string msgg;
-            try { msgg = fmtargs != null && fmtargs.Length > 0 ? string.Format(fmt, fmtargs) : fmt; }
-            catch { msgg = fmt; }
+            string msg;
+            try { msg = fmtargs != null && fmtargs.Length > 0 ? string.Format(fmt, fmtargs) : fmt; }
+            catch { msg = fmt; }
 
-            if (isspam(logtyp, msgg)) return; //drop spam 
-            origg.LogFormat(logtyp, ctx, fmt, fmtargs);
+            if (isspam(logtype, msg)) return; //drop spam 
+            orig.LogFormat(logtype, ctx, fmt, fmtargs);
         }
 
-        public void LogException(Exception exxc, UnityEngine.Object ctx) { origg.LogException(exxc, ctx); }
+        public void LogException(Exception exc, UnityEngine.Object ctx) { orig.LogException(exc, ctx); }
 
-        private bool isspam(LogType logtyp, string msgg)
+        private bool isspam(LogType logtype, string msg)
         {
-            if (string.IsNullOrEmpty(msgg)) return false;
+            if (string.IsNullOrEmpty(msg)) return false;
 
-            if (logtyp == LogType.Log && msgg.All(char.IsDigit)) return true;
+            if (logtype == LogType.Log && msg.All(char.IsDigit)) return true;
 
-            if (exact.Contains(msgg)) return true;
-            foreach (string p in prefixes) if (msgg.StartsWith(p, System.StringComparison.Ordinal)) return true;
+            if (exact.Contains(msg)) return true;
+            foreach (string p in prefixes) if (msg.StartsWith(p, StringComparison.Ordinal)) return true;
 
             return false;
         }
