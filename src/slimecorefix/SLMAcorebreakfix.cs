@@ -192,7 +192,7 @@ namespace SlimeCoreFixerr
 
         private static readonly string[] rownames = { "Memeber (2)", "Memeber (1)", "Memeber" };
 
-        private class rowdata { public Sprite spr; public string nam, ver, third; }
+        private class rowdata { public Sprite spr; public string name, ver, guid; }
 
 
 
@@ -204,8 +204,8 @@ namespace SlimeCoreFixerr
             try { buildrows(); } catch (Exception e) { slimecorefixermod.log.LogError("no build mod row row  :( " + e); }
             pagecount = Math.Max(1, (rows.Count + perpage - 1) / perpage); //round up 
             page = 0;
-            todotheabuttonssas();
-            showpagee();
+            hookarrows();
+            showpage();
         }
 
         void buildrows()
@@ -217,42 +217,42 @@ namespace SlimeCoreFixerr
                     rows.Add(new rowdata
                     {
                         spr = iconfinder.geticon(pinf),
-                        nam = pinf.Metadata.Name,
+                        name = pinf.Metadata.Name,
                         ver = pinf.Metadata.Version.ToString(),
-                        third = pinf.Metadata.GUID
+                        guid = pinf.Metadata.GUID
                     });
                 }
                 catch (Exception e) { slimecorefixermod.log.LogWarning("skip this one because it bad: " + e.Message); }
             }
         }
 
-        void todotheabuttonssas()
+        void hookarrows()
         {
             Transform rr = transform.Find("Lick-r");
             Transform ll = transform.Find("Lick-l");
-            Button rbtt = rr != null ? rr.GetComponentInChildren<Button>() : null;
-            Button lbtt = ll != null ? ll.GetComponentInChildren<Button>() : null;
+            Button rbtn = rr != null ? rr.GetComponentInChildren<Button>() : null;
+            Button lbtn = ll != null ? ll.GetComponentInChildren<Button>() : null;
 
-            if (rbtt != null) rbtt.onClick.AddListener(() => todanext(+1));
+            if (rbtn != null) rbtn.onClick.AddListener(() => turnpage(+1));
             else slimecorefixermod.log.LogWarning("no get right arrow thingyt");
 
-            if (lbtt != null) lbtt.onClick.AddListener(() => todanext(-1));
+            if (lbtn != null) lbtn.onClick.AddListener(() => turnpage(-1));
             else slimecorefixermod.log.LogWarning("no get left arrow thing");
         }
 
-        void todanext(int dirr)
+        void turnpage(int dir)
         {
-            page = Math.Max(0, Math.Min(pagecount - 1, page + dirr));
-            showpagee();
+            page = Math.Max(0, Math.Min(pagecount - 1, page + dir));
+            showpage();
         }
 
-        void showpagee()
+        void showpage()
         {
-            Transform indexx = transform.Find("ListIndex");
-            if (indexx != null)
+            Transform index = transform.Find("ListIndex");
+            if (index != null)
             {
-                Text numm = indexx.GetComponentInChildren<Text>();
-                if (numm != null) numm.text = (page + 1) + "/" + pagecount;
+                Text num = index.GetComponentInChildren<Text>();
+                if (num != null) num.text = (page + 1) + "/" + pagecount;
             }
 
             for (int s = 0; s < perpage; s++)
@@ -268,18 +268,18 @@ namespace SlimeCoreFixerr
 
                 rowdata r = rows[slotidx];
                 Transform iconslot = row.GetChild(0);
-                Image icoon = iconslot.GetComponentInChildren<Image>();
-                if (icoon != null && r.spr != null) icoon.sprite = r.spr; //yfileimage becomes sprite 
-                settxtt(row.GetChild(1), r.nam);
-                settxtt(row.GetChild(2), r.ver);
-                settxtt(row.GetChild(3), r.third);
+                Image icon = iconslot.GetComponentInChildren<Image>();
+                if (icon != null && r.spr != null) icon.sprite = r.spr; //yfileimage becomes sprite 
+                settext(row.GetChild(1), r.name);
+                settext(row.GetChild(2), r.ver);
+                settext(row.GetChild(3), r.guid);
             }
         }
 
-        private static void settxtt(Transform tr, string ss)
+        private static void settext(Transform tr, string text)
         {
             Text t = tr.GetComponentInChildren<Text>();
-            if (t != null) t.text = ss ?? "";
+            if (t != null) t.text = text ?? "";
         }
     }
 
