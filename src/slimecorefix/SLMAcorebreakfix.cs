@@ -297,11 +297,11 @@ namespace SlimeCoreFixerr
 
         public static Sprite geticon(PluginInfo pinf)
         {
-            string guiid = pinf.Metadata.GUID;
-            Sprite cactus;
-            if (iconcache.TryGetValue(guiid, out cactus) && cactus != null) return cactus; 
-            Sprite icon = fromdisk(pinf, "icon.png") ?? fromembed(pinf, "mod.png") ?? getdefaultt();
-            iconcache[guiid] = icon; return icon;
+            string guid = pinf.Metadata.GUID;
+            Sprite cached;
+            if (iconcache.TryGetValue(guid, out cached) && cached != null) return cached; 
+            Sprite icon = fromdisk(pinf, "icon.png") ?? fromembed(pinf, "mod.png") ?? getdefault();
+            iconcache[guid] = icon; return icon;
         }
 
         //read png straigt
@@ -309,9 +309,9 @@ namespace SlimeCoreFixerr
         {
             try
             {
-                string path = findondiskk(pinf.Location, filenm);
+                string path = findondisk(pinf.Location, filenm);
                 if (path == null) return null;
-                return spritefrombyt(File.ReadAllBytes(path));
+                return spritefrombytes(File.ReadAllBytes(path));
             }
             catch (Exception e) { slimecorefixermod.log.LogWarning("could no load icon for " + pinf.Metadata.Name + " :( " + e.Message); return null; }
         }
@@ -324,22 +324,22 @@ namespace SlimeCoreFixerr
                 Assembly asm = pinf.Instance != null ? pinf.Instance.GetType().Assembly : null;
                 if (asm == null) return null;
 
-                string muid = asm.GetManifestResourceNames().FirstOrDefault(
-                    (string rn) => rn.Equals(nm, StringComparison.OrdinalIgnoreCase)
+                string resname = asm.GetManifestResourceNames().FirstOrDefault(
+                    rn => rn.Equals(nm, StringComparison.OrdinalIgnoreCase)
                                    || rn.EndsWith("." + nm, StringComparison.OrdinalIgnoreCase));
-                if (muid == null) return null;
+                if (resname == null) return null;
 
-                using (Stream ss = asm.GetManifestResourceStream(muid))
+                using (Stream ss = asm.GetManifestResourceStream(resname))
                 {
                     if (ss == null) return null;
-                    using (MemoryStream ms = new MemoryStream()) { ss.CopyTo(ms); return spritefrombyt(ms.ToArray()); }
+                    using (MemoryStream ms = new MemoryStream()) { ss.CopyTo(ms); return spritefrombytes(ms.ToArray()); }
                 }
             }
             catch (Exception e) { slimecorefixermod.log.LogWarning("no get the embed icon for " + pinf.Metadata.Name + " :( " + e.Message); return null; }
         }
 
         //get path from subfolder
-        private static string findondiskk(string plugloc, string filenm)
+        private static string findondisk(string plugloc, string filenm)
         {
             if (string.IsNullOrEmpty(plugloc) || string.IsNullOrEmpty(filenm)) return null;
             try
@@ -368,14 +368,14 @@ namespace SlimeCoreFixerr
             return null;
         }
 
-        private static Sprite spritefrombyt(byte[] byts)
+        private static Sprite spritefrombytes(byte[] bytes)
         {
             Texture2D tex = new Texture2D(2, 2);
-            if (!ImageConversion.LoadImage(tex, byts)) { UnityEngine.Object.Destroy(tex); return null; }
+            if (!ImageConversion.LoadImage(tex, bytes)) { UnityEngine.Object.Destroy(tex); return null; }
             return Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
 
-        private static Sprite getdefaultt()
+        private static Sprite getdefault()
         {
             if (defaulticon != null) return defaulticon;
             try { defaulticon = FhpListUI.GetSprite(typeof(FhpListUI).Assembly, "mod.jpg"); }
